@@ -12,6 +12,8 @@ using System.Data;
 
 public partial class _Default : System.Web.UI.Page
 {
+    string jurrooo;
+
     /// <summary>
     /// Runs when the user picks an organisation. It reads the user's login row, the group row and
     /// the organisation number, then sets the SELECT of all three data sources from the status
