@@ -181,4 +181,15 @@ public partial class _Default : System.Web.UI.Page, System.Web.SessionState.IReq
         Session["nini"] = 0;
         Session["pepe"] = 0;
     }
+    
+    /// <summary>
+    /// Handles the choice of a row in GridView1, 2 or 3: keeps that document's dopn in
+    /// Session["nfnf"] for the download handlers and shows the list's download panel.
+    /// </summary>
+    protected void GridView_RowCommand(object sender, System.Web.UI.WebControls.GridViewCommandEventArgs e) {
+        Session["nfnf"] = e.CommandArgument;
+        Panel4.Visible = (sender == GridView1);
+        Panel5.Visible = (sender == GridView2);
+        Panel6.Visible = (sender == GridView3);
+    }
 }
