@@ -1,12 +1,13 @@
--- Sample register: two organisations, two groups, an unrestricted user (petrov) and a restricted
--- one (ivanova, of the group Бухгалтерия), documents of each list, and their scans.
+-- Sample register: two organisations, two groups, an unrestricted user (petrov), a restricted one
+-- (ivanova, of the group Бухгалтерия) and a restricted one with no group (sidorov), documents of
+-- each list, and their scans.
 INSERT INTO rekv VALUES (1, N'ООО Ромашка'), (2, N'АО Василёк');
 INSERT INTO login9 VALUES ('g1', '0_', N'Канцелярия', 0), ('g2', '0_', N'Бухгалтерия', 0),
-    ('u1', 'g1', 'petrov', 0), ('u2', 'g2', 'ivanova', 1);
+    ('u1', 'g1', 'petrov', 0), ('u2', 'g2', 'ivanova', 1), ('u3', 'g9', 'sidorov', 1);
 INSERT INTO vx VALUES
     (1, 1, 101, '2026-01-15', '2026-02-01', '', 1, '12', 'ivanova', NULL, NULL, NULL, NULL),
     (2, 1, 102, '2026-01-16', '2026-02-02', '20.01.2026', 0, '12a', NULL, N'Бухгалтерия', NULL, NULL, NULL),
-    (3, 1, 103, '2026-01-17', '2026-02-03', '', 0, '7', N'Канцелярия', NULL, NULL, NULL, NULL),
+    (3, 1, 103, '2026-01-17', '2026-02-03', '', 0, '7', N'Канцелярия', 'sidorov', NULL, NULL, NULL),
     (4, 2, 201, '2026-01-18', '2026-02-04', '', 1, '', 'ivanova', NULL, NULL, NULL, NULL);
 INSERT INTO [is] VALUES
     (11, 1, 111, '2026-03-10', '2026-03-20', '', 1, '3', NULL, NULL, 'ivanova', NULL, NULL),
