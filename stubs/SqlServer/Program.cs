@@ -63,8 +63,11 @@ static class Program
                     WriteMessage(stream, reply.ToArray());
                 }
             }
-            catch (EndOfStreamException) { }
-            catch (IOException) { }
+            catch (Exception e) when (e is not EndOfStreamException && e is not IOException)
+            {
+                Console.Error.WriteLine("Connection dropped: " + e.Message);
+            }
+            catch (Exception) { }
         }
     }
 
@@ -273,17 +276,20 @@ static class Program
                     if (rows.Count == 0)
                         for (int i = 0; i < declared.Length; i++) declared[i] = reader.GetDataTypeName(i);
                     var kinds = new char[declared.Length];
+                    var scales = new int[declared.Length];
                     w.Write((byte)0x81);
                     w.Write((ushort)kinds.Length);
                     for (int i = 0; i < kinds.Length; i++)
                     {
-                        kinds[i] = Kind(declared[i], rows.Select(row => row[i]).FirstOrDefault(v => v is not DBNull));
-                        ColumnMetadata(w, kinds[i], reader.GetName(i));
+                        var values = rows.Select(row => row[i]).Where(v => v is not DBNull);
+                        kinds[i] = Kind(declared[i], values.FirstOrDefault());
+                        if (kinds[i] == 'N') scales[i] = values.Select(v => decimal.GetBits(Convert.ToDecimal(v, CultureInfo.InvariantCulture))[3] >> 16 & 0xFF).DefaultIfEmpty(0).Max();
+                        ColumnMetadata(w, kinds[i], scales[i], reader.GetName(i));
                     }
                     foreach (var row in rows)
                     {
                         w.Write((byte)0xD1);
-                        for (int i = 0; i < kinds.Length; i++) WriteValue(w, kinds[i], row[i]);
+                        for (int i = 0; i < kinds.Length; i++) WriteValue(w, kinds[i], scales[i], row[i]);
                     }
                     Done(w, rpc ? (byte)0xFF : (byte)0xFD, 0x11, rows.Count);
                 } while (reader.NextResult());
@@ -297,7 +303,7 @@ static class Program
             }
             else Done(w, 0xFD, (ushort)(affected >= 0 ? 0x10 : 0), Math.Max(affected, 0));
         }
-        catch (Exception e) when (e is SqliteException || e is FormatException || e is InvalidCastException)
+        catch (Exception e)
         {
             body.SetLength(0);
             Error(w, e.Message);
@@ -323,7 +329,7 @@ static class Program
         return 'S';
     }
 
-    static void ColumnMetadata(BinaryWriter w, char kind, string name)
+    static void ColumnMetadata(BinaryWriter w, char kind, int scale, string name)
     {
         w.Write(0);
         w.Write((ushort)0x0001);
@@ -331,13 +337,13 @@ static class Program
         {
             case 'S': w.Write((byte)0xE7); w.Write((ushort)0xFFFF); w.Write(Collation); break;
             case 'B': w.Write((byte)0xA5); w.Write((ushort)0xFFFF); break;
-            case 'N': w.Write(new byte[] { 0x6C, 17, 38, 0 }); break;
+            case 'N': w.Write(new byte[] { 0x6C, 17, 38, (byte)scale }); break;
             default: w.Write(kind switch { 'b' => new byte[] { 0x68, 1 }, 'I' => new byte[] { 0x26, 4 }, 'L' => new byte[] { 0x26, 8 }, 'F' => new byte[] { 0x6D, 8 }, _ => new byte[] { 0x6F, 8 } }); break;
         }
         BVarChar(w, name);
     }
 
-    static void WriteValue(BinaryWriter w, char kind, object value)
+    static void WriteValue(BinaryWriter w, char kind, int scale, object value)
     {
         if (value is DBNull)
         {
@@ -359,8 +365,8 @@ static class Program
             case 'L': w.Write((byte)8); w.Write(Convert.ToInt64(value, c)); break;
             case 'F': w.Write((byte)8); w.Write(Convert.ToDouble(value, c)); break;
             case 'N':
-                var d = decimal.Truncate(Convert.ToDecimal(value, c));
-                var bits = decimal.GetBits(Math.Abs(d));
+                var d = Convert.ToDecimal(value, c);
+                var bits = decimal.GetBits(decimal.Truncate(Math.Abs(d) * (decimal)Math.Pow(10, scale)));
                 w.Write((byte)17);
                 w.Write((byte)(d >= 0 ? 1 : 0));
                 w.Write(bits[0]); w.Write(bits[1]); w.Write(bits[2]); w.Write(0);
