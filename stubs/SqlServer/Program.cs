@@ -417,7 +417,7 @@ static class Program
             for (; depth >= 0; i++)
             {
                 char ch = sql[i];
-                if (ch == '\'') i = sql.IndexOf('\'', i + 1);
+                if (ch == '\'') i = sql.IndexOf('\'', i + 1) is int end && end > 0 ? end : sql.Length - 1;
                 else if (ch == '(') depth++;
                 else if (ch == ')') depth--;
                 if ((ch == ',' && depth == 0) || depth < 0)
