@@ -264,17 +264,13 @@ static class Program
                 {
                     if (reader.FieldCount == 0) continue;
                     var rows = new List<object[]>();
-                    var declared = new string[reader.FieldCount];
+                    var declared = Enumerable.Range(0, reader.FieldCount).Select(reader.GetDataTypeName).ToArray();
                     while (reader.Read())
                     {
-                        if (rows.Count == 0)
-                            for (int i = 0; i < declared.Length; i++) declared[i] = reader.GetDataTypeName(i);
                         var row = new object[reader.FieldCount];
                         reader.GetValues(row);
                         rows.Add(row);
                     }
-                    if (rows.Count == 0)
-                        for (int i = 0; i < declared.Length; i++) declared[i] = reader.GetDataTypeName(i);
                     var kinds = new char[declared.Length];
                     var scales = new int[declared.Length];
                     w.Write((byte)0x81);
