@@ -21,6 +21,7 @@ public partial class _Default : System.Web.UI.Page
         baas = 1;
         Session["baas"] = baas;
         Session["serr"] = "";
+        Session["aad"] = null;
         using (SqlConnection connection = new SqlConnection(connectionString))
         {
             SqlCommand command = new SqlCommand("SELECT parent, viv FROM login9 where text = @usverr;", connection);
@@ -46,8 +47,8 @@ public partial class _Default : System.Web.UI.Page
             reader.Close();
 
             // Finds the top-level row (parent '0_') whose key equals the parent read above. Its
-            // text is stored in Session["aad"]. With no match, Session["aad"] keeps any value from
-            // an earlier request.
+            // text is stored in Session["aad"]. With no match, Session["aad"] stays empty, as it
+            // was cleared above.
             command = new SqlCommand("SELECT text, parent FROM login9 where [key] = @key and parent = '0_' ;", connection);
             command.Parameters.AddWithValue("@key", c);
             reader = command.ExecuteReader();
@@ -285,7 +286,7 @@ public partial class _Default : System.Web.UI.Page
                             Response.Clear();
                             Response.Buffer = true;
                             Response.ContentType = "application/octet-stream";
-                            Response.AddHeader("content-disposition", "attachment;filename=" + fname5);
+                            Response.AddHeader("content-disposition", "attachment;filename=\"" + fname5 + "\"");
                             Response.Charset = "";
                             Response.Cache.SetCacheability(HttpCacheability.NoCache);
                             Response.BinaryWrite((byte[])reader.GetSqlBinary(0));
@@ -324,7 +325,7 @@ public partial class _Default : System.Web.UI.Page
                             Response.Clear();
                             Response.Buffer = true;
                             Response.ContentType = "application/octet-stream";
-                            Response.AddHeader("content-disposition", "attachment;filename=" + fname8);
+                            Response.AddHeader("content-disposition", "attachment;filename=\"" + fname8 + "\"");
                             Response.Charset = "";
                             Response.Cache.SetCacheability(HttpCacheability.NoCache);
                             Response.BinaryWrite((byte[])reader.GetSqlBinary(0));
@@ -422,7 +423,7 @@ public partial class _Default : System.Web.UI.Page
                             Response.Clear();
                             Response.Buffer = true;
                             Response.ContentType = "application/octet-stream";
-                            Response.AddHeader("content-disposition", "attachment;filename=" + fname5);
+                            Response.AddHeader("content-disposition", "attachment;filename=\"" + fname5 + "\"");
                             Response.Charset = "";
                             Response.Cache.SetCacheability(HttpCacheability.NoCache);
                             Response.BinaryWrite((byte[])reader.GetSqlBinary(0));
@@ -461,7 +462,7 @@ public partial class _Default : System.Web.UI.Page
                             Response.Clear();
                             Response.Buffer = true;
                             Response.ContentType = "application/octet-stream";
-                            Response.AddHeader("content-disposition", "attachment;filename=" + fname8);
+                            Response.AddHeader("content-disposition", "attachment;filename=\"" + fname8 + "\"");
                             Response.Charset = "";
                             Response.Cache.SetCacheability(HttpCacheability.NoCache);
                             Response.BinaryWrite((byte[])reader.GetSqlBinary(0));
@@ -560,7 +561,7 @@ public partial class _Default : System.Web.UI.Page
                             Response.Clear();
                             Response.Buffer = true;
                             Response.ContentType = "application/octet-stream";
-                            Response.AddHeader("content-disposition", "attachment;filename=" + fname5);
+                            Response.AddHeader("content-disposition", "attachment;filename=\"" + fname5 + "\"");
                             Response.Charset = "";
                             Response.Cache.SetCacheability(HttpCacheability.NoCache);
                             Response.BinaryWrite((byte[])reader.GetSqlBinary(0));
@@ -599,7 +600,7 @@ public partial class _Default : System.Web.UI.Page
                             Response.Clear();
                             Response.Buffer = true;
                             Response.ContentType = "application/octet-stream";
-                            Response.AddHeader("content-disposition", "attachment;filename=" + fname8);
+                            Response.AddHeader("content-disposition", "attachment;filename=\"" + fname8 + "\"");
                             Response.Charset = "";
                             Response.Cache.SetCacheability(HttpCacheability.NoCache);
                             Response.BinaryWrite((byte[])reader.GetSqlBinary(0));

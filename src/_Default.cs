@@ -22,11 +22,12 @@ public partial class _Default : System.Web.UI.Page, System.Web.SessionState.IReq
             GridView2.Visible = false;
             GridView3.Visible = true;
         }
-        // Search text, sort direction and error text in session are reset, so a new list starts
-        // without the previous list's filter.
+        // Search text, sort direction, error text and group in session are reset, so a new list
+        // starts without the previous list's filter or an earlier user's group.
         Session["sese"] = "";
         Session["dese"] = 1;
         Session["serr"] = "";
+        Session["aad"] = null;
         // Only Panel3 stays visible; the other panels are hidden on every change of list.
         Panel3.Visible = true;
         Panel4.Visible = false;
@@ -52,7 +53,7 @@ public partial class _Default : System.Web.UI.Page, System.Web.SessionState.IReq
                     Session["aab"] = dr.GetString(0);
                     // parid keeps "не задан" when the user row is missing; the next query then
                     // looks up that literal as a key and normally finds nothing, leaving
-                    // Session["aad"] unchanged from a previous request.
+                    // Session["aad"] empty.
                     parid= dr.GetString(0);
                     // vivak starts true, so if no login9 row matches Session["usverr"] the user is
                     // treated as restricted and gets the filtered queries, not the full lists.

@@ -26,6 +26,7 @@ public partial class _Default : System.Web.UI.Page
         Session["serr"] = "";
         Session["sese"] = "";
         Session["dese"] = 1;
+        Session["aad"] = null;
         decimal bassa;
         String uusa;
         // Stays as the lookup key for the group query when no login row matches Session["usverr"].
@@ -65,7 +66,7 @@ public partial class _Default : System.Web.UI.Page
             rdr09.Close();
 
             // Looks up the group row whose key is the user's parent and whose own parent is '0_'.
-            // Its text becomes the group name in Session["aad"].
+            // Its text becomes the group name in Session["aad"], which stays empty when none matches.
             cmd09 = new SqlCommand("SELECT text, parent FROM login9 where [key] = @postor and parent = '0_' ;", conn09);
             cmd09.Parameters.AddWithValue("@postor", postor);
             rdr09 = cmd09.ExecuteReader();

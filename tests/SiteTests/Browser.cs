@@ -34,9 +34,10 @@ public sealed class Browser
     public string Page = "";
     public HttpResponseMessage Response = null!;
 
-    public static async Task<Browser> SignIn(string user)
+    // Signs in on a new browser, or on the one given, which keeps its session.
+    public static async Task<Browser> SignIn(string user, Browser? browser = null)
     {
-        var browser = new Browser();
+        browser ??= new Browser();
         browser.Response = await browser.http.GetAsync("Login.aspx");
         browser.Page = await browser.Response.Content.ReadAsStringAsync();
         await browser.Submit("Login.aspx", new() { ["UserName"] = user, ["SignInButton"] = "Войти" });

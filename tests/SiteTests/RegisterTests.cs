@@ -39,6 +39,21 @@ public class RegisterTests : IClassFixture<Site>
         Assert.Equal(expected, browser.Rows("GridView1"));
     }
 
+    // Each handler looks up the group again, so a user signed in after another in the same browser
+    // does not keep the other's group (the lists left blank show organisation 1).
+    [Theory]
+    [InlineData("DropDownList2", Org1, "GridView1", "3")]
+    [InlineData("DropDownList1", "Исходящие", "GridView2", "")]
+    [InlineData("DropDownList3", "Исполненные", "GridView1", "")]
+    public async Task Organisation_RestrictedUser_AfterAnotherInTheSameBrowser_DoesNotSeeTheOthersGroup(string list, string value, string grid, string expected)
+    {
+        var browser = await Browser.SignIn("ivanova");
+        await browser.Change("DropDownList2", Org1);
+        await Browser.SignIn("sidorov", browser);
+        await browser.Change(list, value);
+        Assert.Equal(expected, string.Join(" ", browser.Rows(grid)));
+    }
+
     [Fact]
     public async Task List_ShowsTheChosenListsGridAlone()
     {
@@ -106,6 +121,20 @@ public class RegisterTests : IClassFixture<Site>
         finally
         {
             await Database("UPDATE nast SET fstream = 0");
+        }
+    }
+
+    [Fact]
+    public async Task Download_OfAScanWhoseNameHasSpaces_KeepsTheWholeName()
+    {
+        await Database("UPDATE fotvx SET put = 'scan 101, copy.txt' WHERE dopn = 1");
+        try
+        {
+            Assert.Equal(("scan 101, copy.txt", "incoming 101"), await Download("Входящие", "GridView1", "Panel4", "Button1"));
+        }
+        finally
+        {
+            await Database("UPDATE fotvx SET put = 'vx101.txt' WHERE dopn = 1");
         }
     }
 
