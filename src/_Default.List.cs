@@ -7,17 +7,17 @@ public partial class _Default : System.Web.UI.Page, System.Web.SessionState.IReq
     /// </summary>
     protected void DropDownList1_SelectedIndexChanged(object sender, System.EventArgs e) {
         Session["nini"] = 0;
-        if ((Microsoft.VisualBasic.CompilerServices.Operators.CompareString(DropDownList1.SelectedValue, "Входящие", false) == 0)) {
+        if (DropDownList1.SelectedValue == "Входящие") {
             GridView1.Visible = true;
             GridView2.Visible = false;
             GridView3.Visible = false;
         }
-        if ((Microsoft.VisualBasic.CompilerServices.Operators.CompareString(DropDownList1.SelectedValue, "Исходящие", false) == 0)) {
+        if (DropDownList1.SelectedValue == "Исходящие") {
             GridView1.Visible = false;
             GridView2.Visible = true;
             GridView3.Visible = false;
         }
-        if ((Microsoft.VisualBasic.CompilerServices.Operators.CompareString(DropDownList1.SelectedValue, "Внутренние", false) == 0)) {
+        if (DropDownList1.SelectedValue == "Внутренние") {
             GridView1.Visible = false;
             GridView2.Visible = false;
             GridView3.Visible = true;
@@ -39,8 +39,7 @@ public partial class _Default : System.Web.UI.Page, System.Web.SessionState.IReq
         bool vivak = true;
         a = 1;
         Session["baas"] = a;
-        System.Data.SqlClient.SqlConnection cn = new System.Data.SqlClient.SqlConnection(GetConnectionStringByName("DefaultConnection"));
-        try {
+        using (System.Data.SqlClient.SqlConnection cn = new System.Data.SqlClient.SqlConnection(GetConnectionStringByName("DefaultConnection"))) {
             System.Data.SqlClient.SqlCommand cm = new System.Data.SqlClient.SqlCommand("SELECT parent, viv FROM login9 where text = @usverr;", cn);
             cm.Parameters.AddWithValue("@usverr", System.Convert.ToString(Session["usverr"]));
             cn.Open();
@@ -101,13 +100,13 @@ public partial class _Default : System.Web.UI.Page, System.Web.SessionState.IReq
                 System.Console.WriteLine("No rows found.");
             }
             dr.Close();
-            // The connection is closed before the data sources run their own queries; the finally
+            // The connection is closed before the data sources run their own queries; the using
             // block still disposes it if any read above throws.
             cn.Close();
 
             // The four status checks are independent ifs, so a DropDownList3 value matching none
             // of them leaves the SelectCommand strings as they were before this request.
-            if ((Microsoft.VisualBasic.CompilerServices.Operators.CompareString(DropDownList3.SelectedValue, "Все", false) == 0)) {
+            if (DropDownList3.SelectedValue == "Все") {
                 // vivak false means the user sees every row of the organisation (@bassa); true
                 // limits rows to those where any of pop1..pop5 equals @uusa or @adda. The
                 // parameter values are bound in the data sources' definitions, not here.
@@ -128,7 +127,7 @@ public partial class _Default : System.Web.UI.Page, System.Web.SessionState.IReq
             // "Не исполненные" keeps rows whose completion field is an empty string. The incoming
             // table vx uses dsnk0, the other two use datisp0. A NULL in that field matches neither
             // this filter nor the "Исполненные" one, since both compare with ''.
-            if ((Microsoft.VisualBasic.CompilerServices.Operators.CompareString(DropDownList3.SelectedValue, "Не исполненные", false) == 0)) {
+            if (DropDownList3.SelectedValue == "Не исполненные") {
                 if (!vivak) {
                     SqlDataSource1.SelectCommand = "SELECT *, CONVERT(VarChar(50), datt0, 104) AS datt, CONVERT(VarChar(50), dkk0, 104) AS dkk, CONVERT(bigint, (case when ISNUMERIC(nmestonah)=1 AND nmestonah NOT LIKE \'%[^-+ 0-9]%\' then nmestonah else \'\' end) ) AS nmm FROM [vx] WHERE [dsnk0]=\'\' and [org]= @bassa ORDER BY nom DESC";
                     SqlDataSource2.SelectCommand = "SELECT *, CONVERT(VarChar(50), datt0, 104) AS datt, CONVERT(VarChar(50), dsk0, 104) AS dsk, CONVERT(bigint, (case when ISNUMERIC(nmestonah)=1 AND nmestonah NOT LIKE \'%[^-+ 0-9]%\' then nmestonah else \'\' end) ) AS nmm FROM [is] WHERE [datisp0]=\'\' and [org]= @bassa ORDER BY nomis DESC";
@@ -141,7 +140,7 @@ public partial class _Default : System.Web.UI.Page, System.Web.SessionState.IReq
             }
             // The control flag also has a different column per table: ktr for vx, kon for is and
             // vnu.
-            if ((Microsoft.VisualBasic.CompilerServices.Operators.CompareString(DropDownList3.SelectedValue, "На контроле", false) == 0)) {
+            if (DropDownList3.SelectedValue == "На контроле") {
                 if (!vivak) {
                     SqlDataSource1.SelectCommand = "SELECT *, CONVERT(VarChar(50), datt0, 104) AS datt, CONVERT(VarChar(50), dkk0, 104) AS dkk, CONVERT(bigint, (case when ISNUMERIC(nmestonah)=1 AND nmestonah NOT LIKE \'%[^-+ 0-9]%\' then nmestonah else \'\' end) ) AS nmm FROM [vx] WHERE [ktr]=1 and [org]= @bassa ORDER BY nom DESC";
                     SqlDataSource2.SelectCommand = "SELECT *, CONVERT(VarChar(50), datt0, 104) AS datt, CONVERT(VarChar(50), dsk0, 104) AS dsk, CONVERT(bigint, (case when ISNUMERIC(nmestonah)=1 AND nmestonah NOT LIKE \'%[^-+ 0-9]%\' then nmestonah else \'\' end) ) AS nmm FROM [is] WHERE [kon]=1 and [org]= @bassa ORDER BY nomis DESC";
@@ -154,7 +153,7 @@ public partial class _Default : System.Web.UI.Page, System.Web.SessionState.IReq
             }
             // "Исполненные" is the exact complement of "Не исполненные" for non-NULL values: the
             // same columns compared with <> ''.
-            if ((Microsoft.VisualBasic.CompilerServices.Operators.CompareString(DropDownList3.SelectedValue, "Исполненные", false) == 0)) {
+            if (DropDownList3.SelectedValue == "Исполненные") {
                 if (!vivak) {
                     SqlDataSource1.SelectCommand = "SELECT *, CONVERT(VarChar(50), datt0, 104) AS datt, CONVERT(VarChar(50), dkk0, 104) AS dkk, CONVERT(bigint, (case when ISNUMERIC(nmestonah)=1 AND nmestonah NOT LIKE \'%[^-+ 0-9]%\' then nmestonah else \'\' end) ) AS nmm FROM [vx] WHERE [dsnk0]<>\'\' and [org]= @bassa ORDER BY nom DESC";
                     SqlDataSource2.SelectCommand = "SELECT *, CONVERT(VarChar(50), datt0, 104) AS datt, CONVERT(VarChar(50), dsk0, 104) AS dsk, CONVERT(bigint, (case when ISNUMERIC(nmestonah)=1 AND nmestonah NOT LIKE \'%[^-+ 0-9]%\' then nmestonah else \'\' end) ) AS nmm FROM [is] WHERE [datisp0]<>\'\' and [org]= @bassa ORDER BY nomis DESC";
@@ -164,11 +163,6 @@ public partial class _Default : System.Web.UI.Page, System.Web.SessionState.IReq
                     SqlDataSource2.SelectCommand = "SELECT *, CONVERT(VarChar(50), datt0, 104) AS datt, CONVERT(VarChar(50), dsk0, 104) AS dsk, CONVERT(bigint, (case when ISNUMERIC(nmestonah)=1 AND nmestonah NOT LIKE \'%[^-+ 0-9]%\' then nmestonah else \'\' end) ) AS nmm FROM [is] WHERE [datisp0]<>\'\' and [org]= @bassa and ([pop1]= @uusa or [pop2]= @uusa or [pop3]= @uusa or [pop4]= @uusa or [pop5]= @uusa or [pop1]= @adda or [pop2]= @adda or [pop3]= @adda or [pop4]= @adda or [pop5]= @adda) ORDER BY nomis DESC";
                     SqlDataSource3.SelectCommand = "SELECT *, CONVERT(VarChar(50), datt0, 104) AS datt, CONVERT(VarChar(50), dsk0, 104) AS dsk, CONVERT(bigint, (case when ISNUMERIC(nmestonah)=1 AND nmestonah NOT LIKE \'%[^-+ 0-9]%\' then nmestonah else \'\' end) ) AS nmm FROM [vnu] WHERE [datisp0]<>\'\' and [org]= @bassa and ([pop1]= @uusa or [pop2]= @uusa or [pop3]= @uusa or [pop4]= @uusa or [pop5]= @uusa or [pop1]= @adda or [pop2]= @adda or [pop3]= @adda or [pop4]= @adda or [pop5]= @adda) ORDER BY nomis DESC";
                 }
-            }
-        }
-        finally {
-            if ((cn != null)) {
-                ((System.IDisposable)(cn)).Dispose();
             }
         }
         // All three grids are rebound even though only one is visible, so each picks up the new
