@@ -4,7 +4,6 @@ using System.Web.UI;
 using System.Web.UI.WebControls;
 using System.Configuration;
 using System.Data.SqlClient;
-using Microsoft.VisualBasic;
 
 public partial class _Default : System.Web.UI.Page
 {
@@ -274,13 +273,6 @@ public partial class _Default : System.Web.UI.Page
                         }
                         else
                         {
-                            System.Data.SqlTypes.SqlBytes bytes = reader.GetSqlBytes(0);
-                            // InStrRev is 1-based and returns 0 when there is no dot. For
-                            // "scan.pdf" it returns 5, and Right takes 8 - 5 = 3 characters,
-                            // giving "pdf". With no dot, the whole trimmed name is taken. The
-                            // result in ext is not used further below.
-                            int destinationIndex = Strings.InStrRev(Strings.Trim(fname5), ".");
-                            string ext = Strings.Right(Strings.Trim(fname5), Strings.Len(Strings.Trim(fname5)) - destinationIndex);
                             // Clear drops any page markup already buffered, so that the response
                             // body holds only the file bytes.
                             Response.Clear();
@@ -319,9 +311,6 @@ public partial class _Default : System.Web.UI.Page
                         }
                         else
                         {
-                            System.Data.SqlTypes.SqlBytes bytes = reader.GetSqlBytes(0);
-                            int destinationIndex = Strings.InStrRev(Strings.Trim(fname8), ".");
-                            string ext = Strings.Right(Strings.Trim(fname8), Strings.Len(Strings.Trim(fname8)) - destinationIndex);
                             Response.Clear();
                             Response.Buffer = true;
                             Response.ContentType = "application/octet-stream";
@@ -414,12 +403,6 @@ public partial class _Default : System.Web.UI.Page
                         }
                         else
                         {
-                            System.Data.SqlTypes.SqlBytes bytes = reader.GetSqlBytes(0);
-                            // InStrRev is 1-based and returns 0 when there is no dot. For
-                            // "scan.pdf" it returns 5, and Right takes 8 - 5 = 3 characters,
-                            // giving "pdf". The result in ext is not used further below.
-                            int destinationIndex = Strings.InStrRev(Strings.Trim(fname5), ".");
-                            string ext = Strings.Right(Strings.Trim(fname5), Strings.Len(Strings.Trim(fname5)) - destinationIndex);
                             Response.Clear();
                             Response.Buffer = true;
                             Response.ContentType = "application/octet-stream";
@@ -456,9 +439,6 @@ public partial class _Default : System.Web.UI.Page
                         }
                         else
                         {
-                            System.Data.SqlTypes.SqlBytes bytes = reader.GetSqlBytes(0);
-                            int destinationIndex = Strings.InStrRev(Strings.Trim(fname8), ".");
-                            string ext = Strings.Right(Strings.Trim(fname8), Strings.Len(Strings.Trim(fname8)) - destinationIndex);
                             Response.Clear();
                             Response.Buffer = true;
                             Response.ContentType = "application/octet-stream";
@@ -552,12 +532,6 @@ public partial class _Default : System.Web.UI.Page
                         }
                         else
                         {
-                            System.Data.SqlTypes.SqlBytes bytes = reader.GetSqlBytes(0);
-                            // InStrRev is 1-based and returns 0 when there is no dot. For
-                            // "scan.pdf" it returns 5, and Right takes 8 - 5 = 3 characters,
-                            // giving "pdf". The result in ext is not used further below.
-                            int destinationIndex = Strings.InStrRev(Strings.Trim(fname5), ".");
-                            string ext = Strings.Right(Strings.Trim(fname5), Strings.Len(Strings.Trim(fname5)) - destinationIndex);
                             Response.Clear();
                             Response.Buffer = true;
                             Response.ContentType = "application/octet-stream";
@@ -594,9 +568,6 @@ public partial class _Default : System.Web.UI.Page
                         }
                         else
                         {
-                            System.Data.SqlTypes.SqlBytes bytes = reader.GetSqlBytes(0);
-                            int destinationIndex = Strings.InStrRev(Strings.Trim(fname8), ".");
-                            string ext = Strings.Right(Strings.Trim(fname8), Strings.Len(Strings.Trim(fname8)) - destinationIndex);
                             Response.Clear();
                             Response.Buffer = true;
                             Response.ContentType = "application/octet-stream";
