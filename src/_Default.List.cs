@@ -33,12 +33,9 @@ public partial class _Default : System.Web.UI.Page, System.Web.SessionState.IReq
         Panel4.Visible = false;
         Panel5.Visible = false;
         Panel6.Visible = false;
-        decimal a;
-        string d;
         string parid = "не задан";
         bool vivak = true;
-        a = 1;
-        Session["baas"] = a;
+        Session["baas"] = 1m;
         using (System.Data.SqlClient.SqlConnection cn = new System.Data.SqlClient.SqlConnection(GetConnectionStringByName("DefaultConnection"))) {
             System.Data.SqlClient.SqlCommand cm = new System.Data.SqlClient.SqlCommand("SELECT parent, viv FROM login9 where text = @usverr;", cn);
             cm.Parameters.AddWithValue("@usverr", System.Convert.ToString(Session["usverr"]));
@@ -76,7 +73,6 @@ public partial class _Default : System.Web.UI.Page, System.Web.SessionState.IReq
                 while (dr.Read()) {
                     System.Console.WriteLine(dr.GetString(0) + "\t" + dr.GetString(1));
                     Session["aad"] = dr.GetString(0);
-                    d= dr.GetString(0);
                 }
             }
             else {

@@ -12,8 +12,6 @@ using System.Data;
 
 public partial class _Default : System.Web.UI.Page
 {
-    string jurrooo;
-
     /// <summary>
     /// Runs when the user picks an organisation. It reads the user's login row, the group row and
     /// the organisation number, then sets the SELECT of all three data sources from the status
@@ -27,19 +25,16 @@ public partial class _Default : System.Web.UI.Page
         Session["sese"] = "";
         Session["dese"] = 1;
         Session["aad"] = null;
-        decimal bassa;
-        String uusa;
         // Stays as the lookup key for the group query when no login row matches Session["usverr"].
-        String postor = "не задан";
+        String parid = "не задан";
         // Defaults to the restricted view, so a user with no login row only sees documents
         // addressed to them.
-        Boolean adsq = true;
+        Boolean viv = true;
         // The organisation number defaults to 1 and is stored at once, so Session["baas"] holds a
         // value even when rekv has no row for the chosen name.
-        bassa = 1;
-        Session["baas"] = bassa;
-        string connectionString01 = GetConnectionStringByName("DefaultConnection");
-        using (SqlConnection conn09 = new SqlConnection(connectionString01))
+        Session["baas"] = 1m;
+        string connectionString = GetConnectionStringByName("DefaultConnection");
+        using (SqlConnection conn09 = new SqlConnection(connectionString))
         {
             conn09.Open();
 
@@ -54,8 +49,8 @@ public partial class _Default : System.Web.UI.Page
                 {
                     Console.WriteLine(rdr09.GetString(0) + "\t" + rdr09.GetBoolean(1));
                     Session["aab"] = rdr09.GetString(0);
-                    postor = rdr09.GetString(0);
-                    adsq = rdr09.GetBoolean(1);
+                    parid = rdr09.GetString(0);
+                    viv = rdr09.GetBoolean(1);
                     Session["vivas"] = rdr09.GetBoolean(1);
                 }
             }
@@ -68,7 +63,7 @@ public partial class _Default : System.Web.UI.Page
             // Looks up the group row whose key is the user's parent and whose own parent is '0_'.
             // Its text becomes the group name in Session["aad"], which stays empty when none matches.
             cmd09 = new SqlCommand("SELECT text, parent FROM login9 where [key] = @postor and parent = '0_' ;", conn09);
-            cmd09.Parameters.AddWithValue("@postor", postor);
+            cmd09.Parameters.AddWithValue("@postor", parid);
             rdr09 = cmd09.ExecuteReader();
             if (rdr09.HasRows)
             {
@@ -76,7 +71,6 @@ public partial class _Default : System.Web.UI.Page
                 {
                     Console.WriteLine(rdr09.GetString(0) + "\t" + rdr09.GetString(1));
                     Session["aad"] = rdr09.GetString(0);
-                    uusa = rdr09.GetString(0);
                 }
             }
             else
@@ -116,7 +110,7 @@ public partial class _Default : System.Web.UI.Page
                 // A false viv flag shows every document of the organisation. A true flag limits
                 // rows to those where one of pop1..pop5 equals @uusa or @adda. This method gives
                 // no values to @bassa, @uusa or @adda, so the data sources must supply them.
-                if (adsq == false)
+                if (viv == false)
                 {
                     // Style 104 formats dates as dd.mm.yyyy. The nmm column keeps nmestonah only
                     // when it holds digits, spaces, '+' or '-'; anything else becomes '' and
@@ -136,7 +130,7 @@ public partial class _Default : System.Web.UI.Page
             }
             if (DropDownList3.SelectedValue == "Не исполненные")
             {
-                if (adsq == false)
+                if (viv == false)
                 {
                     // An empty completion date means the document is not yet executed. [vx] keeps
                     // this date in dsnk0, and [is] and [vnu] keep it in datisp0.
@@ -153,7 +147,7 @@ public partial class _Default : System.Web.UI.Page
             }
             if (DropDownList3.SelectedValue == "На контроле")
             {
-                if (adsq == false)
+                if (viv == false)
                 {
                     // The control flag is [ktr] in [vx] and [kon] in [is] and [vnu]. Only rows
                     // with the flag equal to 1 are listed.
@@ -170,7 +164,7 @@ public partial class _Default : System.Web.UI.Page
             }
             if (DropDownList3.SelectedValue == "Исполненные")
             {
-                if (adsq == false)
+                if (viv == false)
                 {
                     // A non-empty completion date marks the document as executed. This is the
                     // exact complement of the "Не исполненные" filter.
@@ -196,7 +190,6 @@ public partial class _Default : System.Web.UI.Page
         // Marks in the session that an organisation has been chosen, and stores the selected name
         // under "orgaa".
         Session["organ"] = "Yes";
-        jurrooo = DropDownList2.SelectedValue;
-        Session["orgaa"] = jurrooo;
+        Session["orgaa"] = DropDownList2.SelectedValue;
     }
 }

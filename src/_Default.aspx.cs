@@ -9,16 +9,13 @@ public partial class _Default : System.Web.UI.Page
 {
     protected void DropDownList3_SelectedIndexChanged(object sender, EventArgs e)
     {
-        decimal baas;
-        string a = "";
         // Fallback key for the second lookup when no login9 row matches Session["usverr"].
-        string c = "не задан";
+        string parid = "не задан";
         // Defaults to true, so a user with no login9 row gets the restricted queries.
         bool viv = true;
         string connectionString = GetConnectionStringByName("DefaultConnection");
         // Default for Session["baas"] when no rekv row matches the DropDownList2 value.
-        baas = 1;
-        Session["baas"] = baas;
+        Session["baas"] = 1m;
         Session["serr"] = "";
         Session["aad"] = null;
         using (SqlConnection connection = new SqlConnection(connectionString))
@@ -34,7 +31,7 @@ public partial class _Default : System.Web.UI.Page
                     Console.WriteLine("{0}\t{1}", reader.GetString(0), reader.GetBoolean(1));
 
                     Session["aab"] = reader.GetString(0);
-                    c = reader.GetString(0);
+                    parid = reader.GetString(0);
                     viv = reader.GetBoolean(1);
                     Session["vivas"] = reader.GetBoolean(1);
                 }
@@ -49,7 +46,7 @@ public partial class _Default : System.Web.UI.Page
             // text is stored in Session["aad"]. With no match, Session["aad"] stays empty, as it
             // was cleared above.
             command = new SqlCommand("SELECT text, parent FROM login9 where [key] = @key and parent = '0_' ;", connection);
-            command.Parameters.AddWithValue("@key", c);
+            command.Parameters.AddWithValue("@key", parid);
             reader = command.ExecuteReader();
             if (reader.HasRows)
             {
@@ -57,7 +54,6 @@ public partial class _Default : System.Web.UI.Page
                 {
                     Console.WriteLine("{0}\t{1}", reader.GetString(0), reader.GetString(1));
                     Session["aad"] = reader.GetString(0);
-                    a = reader.GetString(0);
                 }
             }
             else
